@@ -59,7 +59,7 @@ public class DynamicConfigurationService : IDynamicConfigurationService
             {
                 Value = readEncryptedValue ? "*" : value, // We really don't want others to know what is in this key (as we don't know). Only check if a secret exists.
                 Masked = readEncryptedValue,
-                State = configurationKeys.ContainsKey(key) ? ConfigurationState.ExistsInDatabase : ConfigurationState.Default,
+                State = configurationKeys.ContainsKey(key) ? ConfigurationState.Overridden : ConfigurationState.Default,
             });
         }
 

@@ -25,7 +25,7 @@ internal class NpgsqlReader : NpgsqlIoBase, IDynamicConfigurationReader
         }, ct);
     }
 
-    public async Task<(string? version, List<DynamicSettingOverride> settings)> GetLatestSettingsAsync(
+    public async Task<(string? Version, List<DynamicSettingOverride> Settings)> GetLatestSettingsAsync(
         CancellationToken ct)
     {
         // Encrypted settings that cannot be decrypted are absent from the returned list.
@@ -45,7 +45,7 @@ internal class NpgsqlReader : NpgsqlIoBase, IDynamicConfigurationReader
     /// <summary>
     /// Blocking twin of GetLatestSettingsAsync for callers that cannot await.
     /// </summary>
-    public (string? currentVersion, List<DynamicSettingOverride> settings) GetLatestSettings()
+    public (string? Version, List<DynamicSettingOverride> Settings) GetLatestSettings()
     {
         return WithConnection(connection =>
         {
