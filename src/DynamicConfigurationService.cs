@@ -36,7 +36,7 @@ public class DynamicConfigurationService : IDynamicConfigurationService
 
     public DynamicConfigVersionModel GetCurrentConfiguration()
     {
-        var result = new Dictionary<string, DynamicSetting>();
+        var result = new Dictionary<string, DynamicSetting>(StringComparer.OrdinalIgnoreCase);
 
         // We cache this lookup, because we need this information again later in GetAllStaticConfigurationKeys.
         var (provider, _) = FindDynamicConfigurationProvider();
@@ -59,7 +59,7 @@ public class DynamicConfigurationService : IDynamicConfigurationService
             {
                 Value = readEncryptedValue ? "*" : value, // We really don't want others to know what is in this key (as we don't know). Only check if a secret exists.
                 Masked = readEncryptedValue,
-                State = configurationKeys.ContainsKey(key) ? ConfigurationState.Overridden : ConfigurationState.Default,
+                State = configurationKeys.ContainsKey(key) ? ConfigurationState.Overridden : ConfigurationState.New,
             });
         }
 
@@ -160,7 +160,7 @@ public class DynamicConfigurationService : IDynamicConfigurationService
     }
     private Dictionary<string, string> GetAllStaticConfigurationKeys()
     {
-        var result = new Dictionary<string, string>();
+        var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         switch (_configuration)
         {

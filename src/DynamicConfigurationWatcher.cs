@@ -101,7 +101,16 @@ public class DynamicConfigurationWatcher : BackgroundService
         // quoted identifier; a null name becomes an empty identifier.
         var channelIdentifier = (_options.NotifyChannel ?? string.Empty).ToLowerInvariant().Replace("\"", "\"\"");
         await using var command = new NpgsqlCommand($"LISTEN \"{channelIdentifier}\"", conn);
-        await command.ExecuteNonQueryAsync(stoppingToken);
+        try
+        {
+            await command.ExecuteNonQueryAsync(stoppingToken);
+        }
+        catch
+        {
+            // The caller never gets the connection when LISTEN fails, so it is released here.
+            await conn.DisposeAsync();
+            throw;
+        }
 
         _logger.LogInformation("Started listening for configuration changes on channel '{Channel}'", _options.NotifyChannel);
         return conn;

@@ -55,7 +55,6 @@ public class DatabaseTests : IAsyncLifetime
     {
         using var host = Db.BuildHost(Db.Options("*"));
         await host.Service().CreateConfigurationVersion([Setting("App:A", "1"), Setting("App:B", "2"), Setting("Smtp:Password", "pw")]);
-        await Db.NextSecond();
 
         var result = await host.Service().UpdateConfigurationVersion(
             [Patch(DynamicSettingPatchOp.Set, "App:A", "10"), Patch(DynamicSettingPatchOp.Set, "App:C", "3"), Patch(DynamicSettingPatchOp.Delete, "App:B")],
@@ -84,7 +83,7 @@ public class DatabaseTests : IAsyncLifetime
         var current = host.Service().GetCurrentConfiguration();
 
         Assert.Equal(result.NewVersion, current.CurrentVersion);
-        Assert.Equal(("*", true), (current.Values["Smtp:Password"].Value, current.Values["Smtp:Password"].Masked));
+        Assert.Equal(("*", true, ConfigurationState.New), (current.Values["Smtp:Password"].Value, current.Values["Smtp:Password"].Masked, current.Values["Smtp:Password"].State));
         Assert.Equal(("stored", ConfigurationState.Overridden), (current.Values["App:Both"].Value, current.Values["App:Both"].State));
         Assert.Equal(("l", ConfigurationState.Default), (current.Values["App:Lower"].Value, current.Values["App:Lower"].State));
         Assert.False(current.Values.ContainsKey("Outside:Key"));
@@ -131,5 +130,18 @@ public class DatabaseTests : IAsyncLifetime
 
         await Db.WaitUntil(() => host.Configuration()["App:A"] == "1");
         await host.StopAsync();
+    }
+
+    [Fact]
+    public async Task WatcherReleasesItsConnectionWhenListenFails()
+    {
+        // LISTEN "" fails, and the watcher retries it every 2 seconds over its own pool.
+        var options = Db.Options("*") with { ConnectionString = Db.ConnectionString + ";Application Name=listen-fails", NotifyChannel = "" };
+        using var host = Db.BuildHost(options);
+        await host.StartAsync();
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        await host.StopAsync();
+
+        Assert.Equal(1L, await Db.Scalar("SELECT count(*) FROM pg_stat_activity WHERE application_name = 'listen-fails'"));
     }
 }

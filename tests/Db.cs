@@ -74,9 +74,6 @@ internal static class Db
 
     public static IConfiguration Configuration(this IHost host) => host.Services.GetRequiredService<IConfiguration>();
 
-    /// <summary>Versions have one-second resolution, so a second write waits for the next second.</summary>
-    public static Task NextSecond() => Task.Delay(1050 - DateTime.UtcNow.Millisecond);
-
     public static async Task WaitUntil(Func<Task<bool>> condition, int seconds = 20)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);

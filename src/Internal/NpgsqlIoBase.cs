@@ -55,7 +55,7 @@ internal abstract class NpgsqlIoBase
         {
             // Rollback runs for any exception, including cancellation, and the original exception
             // is rethrown.
-            await transaction.RollbackAsync(ct);
+            await transaction.RollbackAsync();
             throw;
         }
     }

@@ -180,8 +180,8 @@ internal class NpgsqlWriter : NpgsqlIoBase, IDynamicConfigurationWriter
 
     private static string GenerateVersion()
     {
-        // Second resolution, e.g. "v1700000000"; two writes in the same second produce the same
-        // version string.
-        return $"v{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+        // 100-nanosecond ticks since the Unix epoch, e.g. "v17000000000000000", so writes made one
+        // after another get different versions.
+        return $"v{(DateTimeOffset.UtcNow - DateTimeOffset.UnixEpoch).Ticks}";
     }
 }
