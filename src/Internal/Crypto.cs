@@ -27,7 +27,7 @@ internal class Crypto
         var iv = GenerateIv(16);
         (var encryptionKey, var signingKey) = DeriveEncryptionAndSigningKeys(key, _kdfIterations);
 
-        var ciphertextSpan = EncryptAes256Cbc(encryptionKey, iv, payload);
+        var ciphertextSpan = EncryptAesCbc(encryptionKey, iv, payload);
         // The signature covers the ciphertext only, and is checked before any decryption is
         // attempted.
         var signature = GetHmacSha1Signature(signingKey, ciphertextSpan);
@@ -48,7 +48,7 @@ internal class Crypto
             throw new CryptographicException("Signature mismatch");
         }
 
-        return DecryptAes256Cbc(encryptionKey, iv, ciphertext);
+        return DecryptAesCbc(encryptionKey, iv, ciphertext);
     }
 
     private static byte[] GenerateIv(int sizeBytes)
@@ -58,7 +58,7 @@ internal class Crypto
         return ivData;
     }
 
-    private static byte[] EncryptAes256Cbc(byte[] key, ReadOnlySpan<byte> iv, ReadOnlySpan<byte> payload)
+    private static byte[] EncryptAesCbc(byte[] key, ReadOnlySpan<byte> iv, ReadOnlySpan<byte> payload)
     {
         using var aes = Aes.Create();
         aes.Key = key;
@@ -66,7 +66,7 @@ internal class Crypto
         return aes.EncryptCbc(payload, iv);
     }
 
-    private static byte[] DecryptAes256Cbc(byte[] key, ReadOnlySpan<byte> iv, ReadOnlySpan<byte> payload)
+    private static byte[] DecryptAesCbc(byte[] key, ReadOnlySpan<byte> iv, ReadOnlySpan<byte> payload)
     {
         using var aes = Aes.Create();
         aes.Key = key;
@@ -87,16 +87,15 @@ internal class Crypto
         byte[] salt = "2zIFTzd25Xa1"u8.ToArray();
 
         // See remarks: https://learn.microsoft.com/en-us/dotnet/api/system.security.cryptography.rfc2898derivebytes
-        using var ddrv = new Rfc2898DeriveBytes(key, salt, iterationCount, HashAlgorithmName.SHA256);
-        return ddrv.GetBytes(keyLength);
+        using var deriveBytes = new Rfc2898DeriveBytes(key, salt, iterationCount, HashAlgorithmName.SHA256);
+        return deriveBytes.GetBytes(keyLength);
     }
 
     private static (byte[], byte[]) DeriveEncryptionAndSigningKeys(string key, int kdfIterations)
     {
-        // One 32-byte derivation is split: first 16 bytes for AES (so AES-128 despite the method
-        // names), last 16 for HMAC.
-        byte[] keyhMac = DeriveKey(key, 32, kdfIterations);
-        return (keyhMac.AsSpan(..16).ToArray(), keyhMac.AsSpan(16..).ToArray());
+        // One 32-byte derivation is split: first 16 bytes for AES (so AES-128), last 16 for HMAC.
+        byte[] keyMaterial = DeriveKey(key, 32, kdfIterations);
+        return (keyMaterial.AsSpan(..16).ToArray(), keyMaterial.AsSpan(16..).ToArray());
     }
 
     private static string SerializeCiphertext(ReadOnlySpan<byte> iv, ReadOnlySpan<byte> ciphertext, ReadOnlySpan<byte> tag)
