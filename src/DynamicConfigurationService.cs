@@ -51,14 +51,14 @@ public class DynamicConfigurationService : IDynamicConfigurationService
         {
             // All keys in GetAllDynamicConfigurationKeys are stored keys, i.e. no defaults.
 
-            bool readEncryptedValue = _maskedKeys.IsMatch(key);
+            bool isMasked = _maskedKeys.IsMatch(key);
 
             // Masked values are shown as "*" so callers learn only that a value exists, never its
             // content.
             result.Add(key, new ()
             {
-                Value = readEncryptedValue ? "*" : value, // We really don't want others to know what is in this key (as we don't know). Only check if a secret exists.
-                Masked = readEncryptedValue,
+                Value = isMasked ? "*" : value, // We really don't want others to know what is in this key (as we don't know). Only check if a secret exists.
+                Masked = isMasked,
                 State = configurationKeys.ContainsKey(key) ? ConfigurationState.Overridden : ConfigurationState.New,
             });
         }
@@ -70,12 +70,12 @@ public class DynamicConfigurationService : IDynamicConfigurationService
             if (!_dynamicKeyWhitelist.IsMatch(key))
                 continue;
 
-            bool readEncryptedValue = _maskedKeys.IsMatch(key);
+            bool isMasked = _maskedKeys.IsMatch(key);
 
             result.TryAdd(key, new()
                 {
-                    Value = readEncryptedValue ? "*" : value, // Basicllay identical to above code
-                    Masked = readEncryptedValue,
+                    Value = isMasked ? "*" : value, // Basically identical to above code
+                    Masked = isMasked,
                     State = ConfigurationState.Default,
                 });
         }
@@ -91,20 +91,20 @@ public class DynamicConfigurationService : IDynamicConfigurationService
     {
         // Each setting is checked once; allowed ones are written and the rest are reported back as
         // DisallowedKeys instead of failing the call.
-        var settingsChecked = settings.Select(s => (s, _dynamicKeyWhitelist.IsMatch(s.Key))).ToList();
+        var settingsChecked = settings.Select(s => (Setting: s, IsWhitelisted: _dynamicKeyWhitelist.IsMatch(s.Key))).ToList();
 
         var writerData = settingsChecked
-            .Where(s => s.Item2 == true)
+            .Where(s => s.IsWhitelisted)
             .Select(s => new DynamicConfigWriterRow 
             { 
-                Key = s.s.Key,
-                Value = s.s.Value,
-                EncryptValue = _maskedKeys.IsMatch(s.s.Key)
+                Key = s.Setting.Key,
+                Value = s.Setting.Value,
+                EncryptValue = _maskedKeys.IsMatch(s.Setting.Key)
             });
 
         var disallowedSettings = settingsChecked
-                .Where(s => s.Item2 == false)
-                .Select(s => s.s.Key);
+                .Where(s => !s.IsWhitelisted)
+                .Select(s => s.Setting.Key);
 
         // The writer query is deferred, so it runs when the writer enumerates writerData.
         var version = await _writer.CreateVersionAsync(writerData, cancellationToken);
@@ -120,21 +120,21 @@ public class DynamicConfigurationService : IDynamicConfigurationService
         // Materialized so the caller's sequence is enumerated only once.
         var settingList = settings.ToList();
 
-        var settingsChecked = settingList.Select(s => (s, _dynamicKeyWhitelist.IsMatch(s.Key))).ToList();
+        var settingsChecked = settingList.Select(s => (Setting: s, IsWhitelisted: _dynamicKeyWhitelist.IsMatch(s.Key))).ToList();
 
         var writerData = settingsChecked
-            .Where(s => s.Item2 == true)
+            .Where(s => s.IsWhitelisted)
             .Select(s => new DynamicConfigWriterPatchRow
             {
-                Key = s.s.Key,
-                Value = s.s.Value,
-                Op = s.s.Op,
-                EncryptValue = _maskedKeys.IsMatch(s.s.Key)
+                Key = s.Setting.Key,
+                Value = s.Setting.Value,
+                Op = s.Setting.Op,
+                EncryptValue = _maskedKeys.IsMatch(s.Setting.Key)
             });
 
         var disallowedSettings = settingsChecked
-                .Where(s => s.Item2 == false)
-                .Select(s => s.s.Key);
+                .Where(s => !s.IsWhitelisted)
+                .Select(s => s.Setting.Key);
 
         var version = await _writer.UpdateVersionAsync(writerData, cancellationToken);
 
