@@ -13,7 +13,7 @@ internal static class ArrayExtensions
 
     internal static string ToBase64UrlSafe(this byte[] bytes)
     {
-        return ((ReadOnlySpan<byte>)bytes.AsSpan()).ToBase64UrlSafe();
+        return bytes.AsSpan().ToBase64UrlSafe();
     }
 
     internal static byte[] FromBase64UrlSafe(this string base64UrlSafe)

@@ -15,10 +15,9 @@ internal static class ConfigurationExtensions
             return (null, -1);
         }
 
-        var provider = configurationRoot.Providers
+        return configurationRoot.Providers
             .Select((p, i) => (provider: p as IDynamicConfigurationProvider, index: i))
             .Where(x => x.provider != null)
             .FirstOrDefault((provider: (IDynamicConfigurationProvider?)null, index: -1));
-        return provider;
     }
 }

@@ -179,7 +179,7 @@ internal abstract class NpgsqlIoBase
         // carries only version data and produces no setting.
         if (!reader.IsDBNull(2))
         {
-            key = reader.IsDBNull(2) ? null : reader.GetString(2);
+            key = reader.GetString(2);
             // A null value column is read back as an empty string, since the writer stores empty
             // values as NULL.
             value = reader.IsDBNull(3) ? string.Empty : reader.GetString(3);
