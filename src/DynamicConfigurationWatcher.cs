@@ -42,7 +42,7 @@ public class DynamicConfigurationWatcher : BackgroundService
         // started.
         if (string.IsNullOrWhiteSpace(_options.ConnectionString))
         {
-            _logger.LogError($"Dynamic configuration connection string is not configured");
+            _logger.LogError("Dynamic configuration connection string is not configured");
             return;
         }
 
